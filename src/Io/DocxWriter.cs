@@ -10,6 +10,9 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using WelveTra.Core.Model;
 using Wordprocessing = DocumentFormat.OpenXml.Wordprocessing;
+using CellMerge = WelveTra.Core.Model.CellMerge;
+using TableLayout = DocumentFormat.OpenXml.Wordprocessing.TableLayout;
+using TableLook = DocumentFormat.OpenXml.Wordprocessing.TableLook;
 
 namespace WelveTra.Core.Io;
 

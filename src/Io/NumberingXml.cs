@@ -2,6 +2,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using WelveTra.Core.Model;
+using LevelSuffix = WelveTra.Core.Model.LevelSuffix;
 
 namespace WelveTra.Core.Io;
 
@@ -126,7 +127,7 @@ internal static class NumberingXml
 
         // CT_Numbering element order: w:numPicBullet, then all w:abstractNum, w:num, w:numIdMacAtCleanup. New abstract
         // definitions therefore go after the last <abstractNum> (or <numPicBullet>) already there, before any <num>.
-        OpenXmlElement? cursor = numbering.Elements<AbstractNum>().LastOrDefault()
+        OpenXmlElement? cursor = (OpenXmlElement?)numbering.Elements<AbstractNum>().LastOrDefault()
                                ?? numbering.Elements<NumberingPictureBullet>().LastOrDefault();
         foreach (var abs in abstracts.Where(a => !existingAbstracts.Contains(a.Id)))
         {
@@ -140,7 +141,7 @@ internal static class NumberingXml
         // Instances go after the last existing <num>, or else after the last <abstractNum>, which
         // by now includes the ones just inserted, so every <num> stays behind all abstract
         // definitions.
-        cursor = numbering.Elements<NumberingInstance>().LastOrDefault() ?? numbering.Elements<AbstractNum>().LastOrDefault();
+        cursor = (OpenXmlElement?)numbering.Elements<NumberingInstance>().LastOrDefault() ?? numbering.Elements<AbstractNum>().LastOrDefault();
         foreach (var num in instances.Where(n => !existingInstances.Contains(n.NumId)))
         {
             var newInstance = CreateInstance(num);

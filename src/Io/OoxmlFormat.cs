@@ -256,11 +256,13 @@ internal static class OoxmlFormat
             Math.Abs(m?.Top?.Value ?? d.MarginTopTwips),
             Math.Abs(m?.Bottom?.Value ?? d.MarginBottomTwips),
             (int?)m?.Left?.Value ?? d.MarginLeftTwips,
-            (int?)m?.Right?.Value ?? d.MarginRightTwips);
-        // When a margin element or attribute is absent, header and footer distances default to 708
-        // twips.
-        setup.HeaderDistanceTwips = (int?)m?.Header?.Value ?? 708;
-        setup.FooterDistanceTwips = (int?)m?.Footer?.Value ?? 708;
+            (int?)m?.Right?.Value ?? d.MarginRightTwips)
+        {
+            // When a margin element or attribute is absent, header and footer distances default to 708
+            // twips.
+            HeaderDistanceTwips = (int?)m?.Header?.Value ?? 708,
+            FooterDistanceTwips = (int?)m?.Footer?.Value ?? 708,
+        };
         return setup;
     }
 
