@@ -147,7 +147,6 @@ public sealed partial class DocxWriter
     /// </summary>
     private void WriteHeaderFooters(TextDocument doc, SectionProperties section)
     {
-        if (doc.EditedHeaderFooters.Count == 0) return;
         foreach (var key in doc.EditedHeaderFooters)
         {
             var parts = key.Split(':', 2);
@@ -231,9 +230,9 @@ public sealed partial class DocxWriter
                 if (seededSpan != span)
                     props.GridSpan = span > 1 ? new GridSpan { Val = span } : null;
                 // Existing vMerge is mapped to 0 = none, 1 = restart, 2 = continue (a missing val
-                // means continue) and compared with the model enum; this assumes CellMerge uses
-                // the same numbering.
-                if ((props.VerticalMerge is { } vm ? vm.Val?.InnerText == "restart" ? 1 : 2 : 0) != (int)cell.VerticalMerge)
+                // means continue) and compared with the model enum, a null merge counting as none;
+                // this assumes CellMerge uses the same numbering.
+                if ((props.VerticalMerge is { } vm ? vm.Val?.InnerText == "restart" ? 1 : 2 : 0) != (int)(cell.VerticalMerge ?? CellMerge.None))
                     props.VerticalMerge = cell.VerticalMerge switch
                     {
                         CellMerge.Restart => new VerticalMerge { Val = MergedCellValues.Restart },
