@@ -31,15 +31,15 @@ public sealed class TextDocument
     public string? FinalSectionPropertiesXml { get; set; }
 
     /// <summary>
-    /// Headers keyed by part URI. Each holds the same block kinds the body
-    /// does.
+    /// Headers keyed by reference type ("default", "first", "even"). Each holds
+    /// the same block kinds the body does.
     /// </summary>
     public Dictionary<string, List<Block>> Headers { get; set; } =
         new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Keyed by part URI like Headers. Keys compare ordinally, so URIs must match exactly, case
-    /// included.
+    /// Keyed by reference type like Headers. Keys compare ordinally, so types must match exactly,
+    /// case included.
     /// </summary>
     public Dictionary<string, List<Block>> Footers { get; set; } =
         new(StringComparer.Ordinal);
@@ -63,8 +63,9 @@ public sealed class TextDocument
         new(StringComparer.Ordinal);
 
     /// <summary>
-    /// The header and footer parts, keyed by part URI, that were edited and
-    /// so must be regenerated rather than copied from the source.
+    /// The headers and footers, keyed "header:" or "footer:" and their reference
+    /// type, that were edited and so must be regenerated rather than copied from
+    /// the source.
     /// </summary>
     public HashSet<string> EditedHeaderFooters { get; set; } =
         new(StringComparer.Ordinal);
