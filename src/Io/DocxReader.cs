@@ -87,10 +87,10 @@ public sealed class DocxReader
                 OutlineLevel = pPr?.OutlineLevel?.Val?.Value,
                 Table = type == StyleType.Table ? ReadTableStyle(s, theme) : null,
             };
-            // Only the first default of each type counts, as the one that wins in Word.
+            // Where several styles of a type are marked default, the last one is.
             if (s.Default?.Value != true) continue;
-            if (type == StyleType.Paragraph) sheet.DefaultParagraphStyleId ??= id;
-            else if (type == StyleType.Table) sheet.DefaultTableStyleId ??= id;
+            if (type == StyleType.Paragraph) sheet.DefaultParagraphStyleId = id;
+            else if (type == StyleType.Table) sheet.DefaultTableStyleId = id;
         }
         return sheet;
     }

@@ -26,7 +26,7 @@ public class DocxWriterTests
     }
 
     /// <summary>A new document with every kind of content the writer knows.</summary>
-    internal static TextDocument NewDocument()
+    private static TextDocument NewDocument()
     {
         var doc = new TextDocument { PageSetup = PageSetup.A4 with { MarginLeftTwips = 1000 } };
         doc.Styles.DefaultParagraphStyleId = "Normal";
@@ -74,7 +74,7 @@ public class DocxWriterTests
         return doc;
     }
 
-    internal static WordprocessingDocument Open(byte[] bytes)
+    private static WordprocessingDocument Open(byte[] bytes)
     {
         var word = WordprocessingDocument.Open(new MemoryStream(bytes), false);
         Assert.Empty(new OpenXmlValidator(FileFormatVersions.Microsoft365).Validate(word).Select(e => $"{e.Path?.XPath}: {e.Description}"));
