@@ -26,10 +26,14 @@ public sealed partial class DocxWriter
     private readonly MainDocumentPart _main;
     private readonly ThemeFonts _theme;
     private uint _drawingId; // id docPr lớn nhất đã cấp cho hình
+    // The part whose blocks are being written, the main part or a header or footer part: new links
+    // and pictures get their relationships there.
+    private OpenXmlPart _part;
 
     private DocxWriter(MainDocumentPart main)
     {
         _main = main;
+        _part = main;
         _theme = ThemeFonts.From(main);
     }
 
@@ -157,13 +161,6 @@ public sealed partial class DocxWriter
                 ? seeded : new List<Block>();
 
             var kind = new HeaderFooterValues(type);
-            OpenXmlCompositeElement container = isHeader ? new Header() : new Footer();
-            WriteBlocks(blocks, container);
-            // A header, footer or cell must end with a paragraph; an empty list or one ending in a
-            // table gets an empty paragraph appended.
-            if (container.LastChild is not Wordprocessing.Paragraph)
-                container.Append(new Wordprocessing.Paragraph());
-
             var rid = isHeader
                 ? section.Elements<HeaderReference>()
                     .FirstOrDefault(r => (r.Type?.InnerText ?? "default") == type)?.Id?.Value
@@ -173,13 +170,12 @@ public sealed partial class DocxWriter
             // and reference are created.
             if (rid is not null && _main.TryGetPartById(rid, out var part) && part is HeaderPart or FooterPart)
             {
-                if (part is HeaderPart hp) hp.Header = (Header)container;
-                else ((FooterPart)part).Footer = (Footer)container;
+                _part = part;
             }
             else if (isHeader)
             {
                 var hp = _main.AddNewPart<HeaderPart>();
-                hp.Header = (Header)container;
+                _part = hp;
                 var id = _main.GetIdOfPart(hp);
                 // Header references are prepended, so they always come before footer references
                 // and the other sectPr children.
@@ -188,7 +184,7 @@ public sealed partial class DocxWriter
             else
             {
                 var fp = _main.AddNewPart<FooterPart>();
-                fp.Footer = (Footer)container;
+                _part = fp;
                 var id = _main.GetIdOfPart(fp);
                 // Footer references go after the last existing header or footer reference to keep
                 // reference elements grouped at the head of sectPr.
@@ -198,6 +194,16 @@ public sealed partial class DocxWriter
                 if (anchor is null) section.PrependChild(reference);
                 else section.InsertAfter(reference, anchor);
             }
+
+            OpenXmlCompositeElement container = isHeader ? new Header() : new Footer();
+            WriteBlocks(blocks, container);
+            // A header, footer or cell must end with a paragraph; an empty list or one ending in a
+            // table gets an empty paragraph appended.
+            if (container.LastChild is not Wordprocessing.Paragraph)
+                container.Append(new Wordprocessing.Paragraph());
+            if (_part is HeaderPart header) header.Header = (Header)container;
+            else ((FooterPart)_part).Footer = (Footer)container;
+            _part = _main;
         }
         // Passing null removes titlePg, so turning off a different first page clears it from a
         // seeded sectPr.
@@ -453,8 +459,8 @@ public sealed partial class DocxWriter
             if (!Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var uri)) return null;
             // An existing relationship with the same URL text is reused, so repeated links do not
             // add duplicate relationships.
-            var rel = _main.HyperlinkRelationships.FirstOrDefault(existing => existing.Uri.OriginalString == url)
-                      ?? _main.AddHyperlinkRelationship(uri, isExternal: true);
+            var rel = _part.HyperlinkRelationships.FirstOrDefault(existing => existing.Uri.OriginalString == url)
+                      ?? _part.AddHyperlinkRelationship(uri, isExternal: true);
             h.Id = rel.Id;
         }
         if (link.Anchor is { } anchor) h.Anchor = anchor;
@@ -482,9 +488,9 @@ public sealed partial class DocxWriter
     /// id của docPr lấy tiếp sau id lớn nhất đã có.</summary>
     private OpenXmlElement CreatePicture(Model.Picture picture)
     {
-        var image = _main.AddImagePart(picture.ContentType);
+        var image = _part.AddNewPart<ImagePart>(picture.ContentType, null);
         using (var ms = new MemoryStream(picture.Data)) image.FeedData(ms);
-        var rid = _main.GetIdOfPart(image);
+        var rid = _part.GetIdOfPart(image);
         var id = ++_drawingId;
         // The name is escaped because it is placed inside an XML attribute in the fragment below.
         var name = SecurityElement.Escape(picture.Name ?? $"Hình {id}");

@@ -192,6 +192,22 @@ public class DocxWriterTests
     }
 
     [Fact]
+    public void LinksAndPicturesInAHeaderGoToTheHeaderPart()
+    {
+        var doc = new TextDocument();
+        doc.Blocks.Add(new Paragraph());
+        doc.Headers["default"] = [Paragraph(null, new Run { Text = "site", Link = Link }, new Picture { Data = [1, 2, 3], ContentType = "image/png", WidthEmu = 10, HeightEmu = 10 })];
+        doc.EditedHeaderFooters.Add("header:default");
+
+        var bytes = DocxWriter.Write(doc);
+        Open(bytes).Dispose();
+        var header = DocxReader.Read(bytes).Headers["default"].Paragraphs().Single().Inlines;
+
+        Assert.Equal(Link, Assert.IsType<Run>(header[0]).Link);
+        Assert.Equal([1, 2, 3], Assert.IsType<Picture>(header[1]).Data);
+    }
+
+    [Fact]
     public void DifferentFirstPageTogglesTitlePage()
     {
         var doc = new TextDocument { DifferentFirstPage = true };
