@@ -166,6 +166,7 @@ internal static class NumberingXml
             var level = new Level(
                 new StartNumberingValue { Val = lvl.Start },
                 new NumberingFormat { Val = new NumberFormatValues(FormatName(lvl.Format)) },
+                new DocumentFormat.OpenXml.Wordprocessing.LevelSuffix { Val = new LevelSuffixValues(lvl.Suffix.ToString().ToLowerInvariant()) },
                 new LevelText { Val = lvl.Text },
                 new LevelJustification { Val = LevelJustificationValues.Left })
             { LevelIndex = i };
@@ -176,6 +177,9 @@ internal static class NumberingXml
             // something, so no empty <w:pPr> is emitted.
             if (pPr.HasChildren)
                 level.Append(pPr);
+            // The font the number or bullet glyph is drawn in, e.g. Symbol for a \uF0B7 bullet.
+            if (lvl.FontFamily is { } font)
+                level.Append(new NumberingSymbolRunProperties(new RunFonts { Ascii = font, HighAnsi = font }));
             a.Append(level);
         }
         return a;

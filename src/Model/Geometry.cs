@@ -317,7 +317,7 @@ public sealed class ListNumberer(NumberingSheet sheet)
         // font is neither Wingdings nor Symbol.
         if (!isWing && !isSym && text[0] < (char)0xF000) return text;
         // Common Wingdings bullets map straight to their Unicode look-alikes.
-        if (isWing) return ch switch { 'l' => "●", 'n' => "■", 'o' => "o", 'q' => "❑", 'v' => "❖", '§' => "▪", 'Ø' => "➢", 'ü' => "✓", _ => SymbolFonts.ToUnicode(font, ch) ?? "•" };
+        if (isWing) return ch switch { 'l' => "●", 'n' => "■", 'o' => "□", 'q' => "❑", 'v' => "❖", '§' => "▪", 'Ø' => "➢", 'ü' => "✓", _ => SymbolFonts.ToUnicode(font, ch) ?? "•" };
         // Outside Wingdings, 'o' is kept as the letter because that is how it is commonly used as
         // a hollow bullet.
         if (ch == 'o') return "o";

@@ -84,7 +84,9 @@ public class DocxWriterTests
     [Fact]
     public void WritesANewDocument()
     {
-        using var word = Open(DocxWriter.Write(NewDocument()));
+        var doc = NewDocument();
+        doc.Numbering.Abstracts[0].Levels[1] = new ListLevel { Format = NumberFormat.Bullet, Text = "\uF0B7", Suffix = LevelSuffix.Space, FontFamily = "Symbol" };
+        using var word = Open(DocxWriter.Write(doc));
         var main = word.MainDocumentPart!;
         var body = main.Document!.Body!;
         var paragraphs = body.Elements<W.Paragraph>().ToList();
@@ -118,6 +120,9 @@ public class DocxWriterTests
         var numbering = main.NumberingDefinitionsPart!.Numbering!;
         Assert.Equal(2, numbering.Elements<W.AbstractNum>().Count());
         Assert.Equal(2, numbering.Elements<W.NumberingInstance>().Count());
+        var symbolLevel = numbering.Elements<W.AbstractNum>().First().Elements<W.Level>().ElementAt(1);
+        Assert.Equal(W.LevelSuffixValues.Space, symbolLevel.LevelSuffix!.Val!.Value);
+        Assert.Equal("Symbol", symbolLevel.NumberingSymbolRunProperties!.RunFonts!.Ascii!.Value);
         Assert.Equal(1, paragraphs[6].ParagraphProperties!.NumberingProperties!.NumberingLevelReference!.Val!.Value);
 
         var rows = body.Elements<W.Table>().Single().Elements<W.TableRow>().ToList();
