@@ -172,14 +172,14 @@ internal static class OoxmlFormat
             }
             // Only twips ("dxa", or no type) and "nil" (zero) are understood. Margins given as
             // percentages or auto are skipped rather than guessed.
-            int? px = type switch { null or "dxa" => ParseInt(w), "nil" => 0, _ => null };
-            if (px is null) continue;
+            int? twips = type switch { null or "dxa" => ParseInt(w), "nil" => 0, _ => null };
+            if (twips is null) continue;
             m = e.LocalName switch
             {
-                "top" => m with { Top = px },
-                "bottom" => m with { Bottom = px },
-                "left" or "start" => m with { Left = px },
-                "right" or "end" => m with { Right = px },
+                "top" => m with { Top = twips },
+                "bottom" => m with { Bottom = twips },
+                "left" or "start" => m with { Left = twips },
+                "right" or "end" => m with { Right = twips },
                 _ => m,
             };
         }

@@ -15,10 +15,10 @@ public static partial class FieldRepair
     public static int Repair(TextDocument doc)
     {
         // Compares by reference, so two equal-looking pieces are kept or removed separately.
-        var bound = new HashSet<Inline>(ReferenceEqualityComparer.Instance);
-        // One entry per open field, innermost on top; Named turns true once its separate is seen
+        var unpaired = new HashSet<Inline>(ReferenceEqualityComparer.Instance);
+        // One entry per open field, innermost on top; Separated turns true once its separate is seen
         // and later instrText is left out.
-        var open = new Stack<(List<Inline> Frame, bool Named)>();
+        var open = new Stack<(List<Inline> Frame, bool Separated)>();
         // Walks all paragraphs as one stream, so a field may begin in one paragraph and end in
         // another.
         foreach (var inline in BlockTree.Paragraphs(doc.Blocks).SelectMany(p => p.Inlines))
@@ -26,7 +26,7 @@ public static partial class FieldRepair
             {
                 // Instruction text with no open field, or after the separate, is marked for
                 // removal.
-                if (open.Count == 0 || open.Peek().Named) bound.Add(inline);
+                if (open.Count == 0 || open.Peek().Separated) unpaired.Add(inline);
                 else open.Peek().Frame.Add(inline);
             }
             else if (inline is PreservedInline { Kind: "fldChar" } frame)
@@ -40,16 +40,16 @@ public static partial class FieldRepair
                         open.Push((new List<Inline> { frame }, false));
                         break;
                     // Only the first separate of a field counts; a second one is removed below.
-                    case "separate" when open.Count > 0 && !open.Peek().Named:
+                    case "separate" when open.Count > 0 && !open.Peek().Separated:
                         var found = open.Pop().Frame;
                         found.Add(frame);
                         open.Push((found, true));
                         break;
                     case "separate":
-                        bound.Add(frame);
+                        unpaired.Add(frame);
                         break;
                     case "end" when open.Count == 0:
-                        bound.Add(frame);
+                        unpaired.Add(frame);
                         break;
                     case "end":
                         // A complete field is dropped from tracking and none of its pieces are
@@ -59,12 +59,12 @@ public static partial class FieldRepair
                 }
             }
         // Fields never closed lose their begin, their instrText and any separate.
-        foreach (var found in open) bound.UnionWith(found.Frame);
+        foreach (var found in open) unpaired.UnionWith(found.Frame);
         // With nothing to remove, the paragraphs are left untouched.
-        if (bound.Count == 0) return 0;
+        if (unpaired.Count == 0) return 0;
         foreach (var paragraph in BlockTree.Paragraphs(doc.Blocks))
-            paragraph.Inlines.RemoveAll(bound.Contains);
+            paragraph.Inlines.RemoveAll(unpaired.Contains);
         // The count is of distinct pieces, so it is also how many inlines were removed.
-        return bound.Count;
+        return unpaired.Count;
     }
 }

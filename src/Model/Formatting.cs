@@ -112,8 +112,8 @@ public sealed class StyleSheet
         // When the paragraph names or falls back to the default paragraph style, the table base is
         // applied after that style chain instead of before it. The table's formatting then beats
         // the default style but not a named one.
-        var writesDefaultStyle = tableBase is not null && paragraphStyle == DefaultParagraphStyleId;
-        if (tableBase is not null && !writesDefaultStyle)
+        var usesDefaultStyle = tableBase is not null && paragraphStyle == DefaultParagraphStyleId;
+        if (tableBase is not null && !usesDefaultStyle)
         {
             run = run.Overlay(tableBase);
         }
@@ -124,7 +124,7 @@ public sealed class StyleSheet
         }
 
         // The table's formatting goes below a named paragraph style, but above the default paragraph style.
-        if (writesDefaultStyle)
+        if (usesDefaultStyle)
         {
             run = run.Overlay(tableBase);
         }
@@ -147,8 +147,8 @@ public sealed class StyleSheet
     {
         var result = DefaultParagraphFormat;
         var paragraphStyle = paragraphStyleId ?? DefaultParagraphStyleId;
-        var writesDefaultStyle = tableBase is not null && paragraphStyle == DefaultParagraphStyleId;
-        if (tableBase is not null && !writesDefaultStyle)
+        var usesDefaultStyle = tableBase is not null && paragraphStyle == DefaultParagraphStyleId;
+        if (tableBase is not null && !usesDefaultStyle)
         {
             result = result.Overlay(tableBase);
         }
@@ -158,7 +158,7 @@ public sealed class StyleSheet
             result = result.Overlay(style.ParagraphFormat);
         }
 
-        if (writesDefaultStyle)
+        if (usesDefaultStyle)
         {
             result = result.Overlay(tableBase);
         }

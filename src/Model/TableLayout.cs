@@ -9,7 +9,7 @@ namespace WelveTra.Core.Model;
 /// visible.
 ///
 /// The renderer needs a single, source-of-truth answer: which conditional
-/// land does this cell sit in, which wins where several apply, and which of
+/// region does this cell sit in, which wins where several apply, and which of
 /// the four sides of a merged cell is the heavier line to draw.
 /// </summary>
 public static class TableLayout
@@ -31,7 +31,7 @@ public static class TableLayout
     };
 
     /// <summary>
-    /// The conditional lands in draw order, lowest priority first. Word
+    /// The conditional regions in draw order, lowest priority first. Word
     /// applies a later entry over an earlier one wherever they overlap, so
     /// a corner beats the strips, a corner beats the banding, and the
     /// banding beats the plain table body.
@@ -53,8 +53,8 @@ public static class TableLayout
     };
 
     /// <summary>
-    /// Decides which of a land's border sides a cell takes. A row land keeps its inside verticals
-    /// between cells, a column land keeps its inside horizontals, and a corner cell takes all four
+    /// Decides which of a region's border sides a cell takes. A row region keeps its inside verticals
+    /// between cells, a column region keeps its inside horizontals, and a corner cell takes all four
     /// outer sides.
     /// </summary>
     private enum RegionShape { Row, Column, Cell }
@@ -164,7 +164,7 @@ public static class TableLayout
                 var atRight = col + span >= columnCount;
 
                 // Start from the whole-table cascade, then lay each
-                // conditional land in turn over it.
+                // conditional region in turn over it.
                 var paragraph = whole.ParagraphFormat;
                 var run = whole.RunFormat;
                 var shading = whole.Shading;
@@ -176,7 +176,7 @@ public static class TableLayout
                 var left = atLeft ? borders.Left : borders.InsideV;
                 var right = atRight ? borders.Right : borders.InsideV;
 
-                // Priority runs lowest first, so each land that applies overwrites what came
+                // Priority runs lowest first, so each region that applies overwrites what came
                 // before it.
                 foreach (var (region, shape) in Priority)
                 {
@@ -185,30 +185,30 @@ public static class TableLayout
                     if (!Applies(region, look, atTop, atBottom, atLeft, atRight, r, col))
                         continue;
 
-                    if (!format.Regions.TryGetValue(region, out var land))
+                    if (!format.Regions.TryGetValue(region, out var regionFormat))
                         continue;
 
-                    paragraph = paragraph.Overlay(land.ParagraphFormat);
-                    run = run.Overlay(land.RunFormat);
-                    // Shading is replaced, not blended, and a land with none leaves the earlier
+                    paragraph = paragraph.Overlay(regionFormat.ParagraphFormat);
+                    run = run.Overlay(regionFormat.RunFormat);
+                    // Shading is replaced, not blended, and a region with none leaves the earlier
                     // shading.
-                    shading = land.Shading ?? shading;
+                    shading = regionFormat.Shading ?? shading;
 
-                    // A land without borders has still contributed its formatting and shading
+                    // A region without borders has still contributed its formatting and shading
                     // above.
-                    if (land.Borders is not { } b)
+                    if (regionFormat.Borders is not { } b)
                         continue;
 
-                    // In a column land, top and bottom are the land's outer lines only at the
+                    // In a column region, top and bottom are the region's outer lines only at the
                     // table's top or bottom row. Elsewhere they take its inside horizontal.
                     // Example: a first-column cell mid-table takes InsideH above and below but the
-                    // land's Left and Right.
+                    // region's Left and Right.
                     var useTop = shape != RegionShape.Column || atTop;
                     var useBottom = shape != RegionShape.Column || atBottom;
                     var useLeft = shape != RegionShape.Row || atLeft;
                     var useRight = shape != RegionShape.Row || atRight;
 
-                    // A side the land leaves null keeps the line from the earlier cascade.
+                    // A side the region leaves null keeps the line from the earlier cascade.
                     top = (useTop ? b.Top : b.InsideH) ?? top;
                     bottom = (useBottom ? b.Bottom : b.InsideH) ?? bottom;
                     left = (useLeft ? b.Left : b.InsideV) ?? left;
@@ -336,12 +336,12 @@ public static class TableLayout
         line is { IsVisible: true } ? line : null;
 
     /// <summary>
-    /// rowInBody is the grid row index with any header row included, and the band cases subtract
+    /// gridRow is the grid row index with any header row included, and the band cases subtract
     /// the header themselves.
     /// </summary>
     private static bool Applies(
         TableRegion region, TableLook look, bool atTop, bool atBottom,
-        bool atLeft, bool atRight, int rowInBody, int gridColumn)
+        bool atLeft, bool atRight, int gridRow, int gridColumn)
     {
         var firstRow = look.HasFlag(TableLook.FirstRow);
         var firstColumn = look.HasFlag(TableLook.FirstColumn);
@@ -360,8 +360,8 @@ public static class TableLayout
             // header row taken out of it does not shift every stripe.
             TableRegion.Band1Horizontal or TableRegion.Band2Horizontal =>
                 !look.HasFlag(TableLook.NoHorizontalBand)
-                && rowInBody >= (firstRow ? 1 : 0)
-                && ((rowInBody - (firstRow ? 1 : 0)) % 2 == 0)
+                && gridRow >= (firstRow ? 1 : 0)
+                && ((gridRow - (firstRow ? 1 : 0)) % 2 == 0)
                 == (region == TableRegion.Band1Horizontal),
 
             TableRegion.Band1Vertical or TableRegion.Band2Vertical =>
