@@ -28,7 +28,7 @@ internal static class NumberingXml
             {
                 // Word lists have nine levels, 0 to 8; an index outside that range would overrun
                 // Levels, so that level is dropped instead.
-                if (lvl.LevelIndex?.Value is not { } idx || idx < 0 || idx >= 9)
+                if (lvl.LevelIndex?.Value is not { } idx || idx < 0 || idx >= NumberingSheet.LevelCount)
                     continue;
                 list.Levels[idx] = ReadLevel(lvl);
             }
@@ -44,7 +44,7 @@ internal static class NumberingXml
             var inst = new ListInstance(nid, aid);
             foreach (var ov in num.Elements<LevelOverride>())
             {
-                if (ov.LevelIndex?.Value is not { } idx || idx < 0 || idx >= 9)
+                if (ov.LevelIndex?.Value is not { } idx || idx < 0 || idx >= NumberingSheet.LevelCount)
                     continue;
                 // A level override may carry a start value, a full level, or both, and each is
                 // kept on its own.
@@ -77,7 +77,7 @@ internal static class NumberingXml
 
     private static ListLevel ReadLevel(Level lvl)
     {
-        var level = new ListLevel
+        return new ListLevel
         {
             Start = lvl.StartNumberingValue?.Val?.Value ?? 0,
             Format = lvl.NumberingFormat?.Val?.InnerText switch
@@ -102,7 +102,6 @@ internal static class NumberingXml
             // Font of the numbering symbol itself.
             FontFamily = lvl.NumberingSymbolRunProperties?.GetFirstChild<RunFonts>()?.Ascii?.Value,
         };
-        return level;
     }
 
     public static void WriteAdded(MainDocumentPart main, NumberingSheet sheet)
@@ -122,8 +121,8 @@ internal static class NumberingXml
         // Existing ids are collected so an entry the engine marks as new but whose id is already
         // present is never written twice; a second element with the same id would shadow or
         // conflict with the first.
-        var existingAbstracts = numbering.Elements<AbstractNum>().Select(a => (int?)a.AbstractNumberId?.Value).ToHashSet();
-        var existingInstances = numbering.Elements<NumberingInstance>().Select(n => (int?)n.NumberID?.Value).ToHashSet();
+        var existingAbstracts = numbering.Elements<AbstractNum>().Select(a => a.AbstractNumberId?.Value).ToHashSet();
+        var existingInstances = numbering.Elements<NumberingInstance>().Select(n => n.NumberID?.Value).ToHashSet();
 
         // CT_Numbering element order: w:numPicBullet, then all w:abstractNum, w:num, w:numIdMacAtCleanup. New abstract
         // definitions therefore go after the last <abstractNum> (or <numPicBullet>) already there, before any <num>.
@@ -160,7 +159,7 @@ internal static class NumberingXml
         };
         // All nine levels are always written; a slot with no level gets default values so the
         // definition stays complete.
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < NumberingSheet.LevelCount; i++)
         {
             var lvl = abs.Levels[i] ?? new ListLevel();
             var level = new Level(

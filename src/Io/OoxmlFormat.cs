@@ -250,7 +250,7 @@ internal static class OoxmlFormat
         var size = sp.GetFirstChild<PageSize>();
         var m = sp.GetFirstChild<PageMargin>();
         var d = PageSetup.A4;
-        var setup = new PageSetup(
+        return new PageSetup(
             (int?)size?.Width?.Value ?? d.WidthTwips,
             (int?)size?.Height?.Value ?? d.HeightTwips,
             Math.Abs(m?.Top?.Value ?? d.MarginTopTwips),
@@ -260,10 +260,9 @@ internal static class OoxmlFormat
         {
             // When a margin element or attribute is absent, header and footer distances default to 708
             // twips.
-            HeaderDistanceTwips = (int?)m?.Header?.Value ?? 708,
-            FooterDistanceTwips = (int?)m?.Footer?.Value ?? 708,
+            HeaderDistanceTwips = (int?)m?.Header?.Value ?? d.HeaderDistanceTwips,
+            FooterDistanceTwips = (int?)m?.Footer?.Value ?? d.FooterDistanceTwips,
         };
-        return setup;
     }
 
     // === patch ===

@@ -11,7 +11,7 @@ internal sealed record ThemeFonts(string? Major, string? Minor)
     /// <summary>
     /// Resolving against None always yields null, because both names are null.
     /// </summary>
-    public static readonly ThemeFonts None = new((string?)null, null);
+    public static readonly ThemeFonts None = new(null, null);
 
     public static ThemeFonts From(MainDocumentPart main)
     {
